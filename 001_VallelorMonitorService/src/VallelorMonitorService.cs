@@ -31,7 +31,7 @@ namespace VallelorMonitorService
 
             try
             {
-                DataAccess.InitSetting("VallelorMonitor.db", DBType.SQLite, "");
+                DataAccess.InitSetting("VallelorMonitor.db", DBType.SQLLite, "");
                 ms = MonitorService.Instance;
                 ms.Start();
             }

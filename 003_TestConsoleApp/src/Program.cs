@@ -30,7 +30,7 @@ namespace TestConsoleApp
                 LogSrv.WriteLog("ProcReport thread started!");
 
                 //read web-server url
-                DataAccess.InitSetting("VallelorMonitor.db", DBType.SQLite, "");
+                DataAccess.InitSetting("VallelorMonitor.db", DBType.SQLLite, "");
                 string apiUrl = DataAccess.GetSettingVal("VALLELOR", "MONITOR_SERVER_URL");
 
                 // int.Parse throws on a missing or non-numeric setting, which skips the post and
@@ -115,7 +115,7 @@ namespace TestConsoleApp
         static async Task test2( )
         {
             //read web-server url
-            DataAccess.InitSetting("VallelorMonitor.db", DBType.SQLite, "");
+            DataAccess.InitSetting("VallelorMonitor.db", DBType.SQLLite, "");
             string apiUrl = DataAccess.GetSettingVal("VALLELOR", "MONITOR_SERVER_URL");
 
             DWServer svr = new DWServer();

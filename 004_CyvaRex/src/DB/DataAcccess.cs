@@ -57,7 +57,7 @@ namespace CyvaRex.DB
         /// </summary>
         private static DBType _dbtype=DBType.UnKnown;
         //save the sql statement fot debugging
-        private static Queue<string> l_sql_statement;
+        private static Queue<string> l_sql_statement = new Queue<string>();
 
         /// <summary>
         /// Cache for GetSettingVal; it is loaded once and never refreshed.
@@ -428,8 +428,6 @@ namespace CyvaRex.DB
         /// <param name="dbType">database type</param>
         public static int ExecSQL(string SQL, string DBConnString, DBType dbType)
         {
-            // ret is never assigned in this overload, so it always returns 0, whatever the row
-            // count.
             int ret = 0;
             DBType dbt = dbType;
             string connstr = DBConnString;
@@ -454,7 +452,7 @@ namespace CyvaRex.DB
                             cmd.Connection = conn;
                             cmd.CommandText = SQL;
                             cmd.CommandTimeout = DataAccess._cmd_timeout;
-                            cmd.ExecuteNonQuery();
+                            ret = cmd.ExecuteNonQuery();
                             cmd.Dispose();
                         }
                         catch (Exception ex)
@@ -481,7 +479,7 @@ namespace CyvaRex.DB
                             conn.Open();
                             SqlCommand cmd = new SqlCommand(SQL, conn);
                             cmd.CommandTimeout = DataAccess._cmd_timeout;
-                            cmd.ExecuteNonQuery();
+                            ret = cmd.ExecuteNonQuery();
                             cmd.Dispose();
                         }
                         catch (SqlException ex)
@@ -511,7 +509,7 @@ namespace CyvaRex.DB
                             conn.Open();
                             SQLiteCommand cmd = new SQLiteCommand(SQL, conn);
                             cmd.CommandTimeout = DataAccess._cmd_timeout;
-                            cmd.ExecuteNonQuery();
+                            ret = cmd.ExecuteNonQuery();
                             cmd.Dispose();
                         }
                         catch (SqlException ex)
@@ -657,10 +655,6 @@ namespace CyvaRex.DB
         {
             try
             {
-                // The queue is created on first use; LastRunSQL locks it, so it holds an object
-                // only after the first statement.
-                if (l_sql_statement == null) l_sql_statement = new Queue<string>();
-
                 lock (l_sql_statement)
                 {
                     //only save 10 statement.

@@ -26,8 +26,8 @@ namespace CyvaRex.Log
         /// </summary>
         private static Queue<Log> logs = new Queue<Log> { };
         /// <summary>
-        /// Log files go in a "Log" folder beside the executing assembly. File.CreateText needs that
-        /// folder to exist, and any exception in WriteLogProc is swallowed.
+        /// Log files go in a "Log" folder beside the executing assembly, which Start creates; any
+        /// exception in WriteLogProc is swallowed.
         /// </summary>
         private static string LogPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Log";
         /// <summary>
@@ -151,6 +151,7 @@ namespace CyvaRex.Log
         {
             // This entry is queued before the thread starts, so it is the first one written.
             WriteLog("Infomation：Write Log Thread has Started!");
+            Directory.CreateDirectory(LogPath);
             WriteLogThread.Start();
         }
 
