@@ -94,6 +94,7 @@ namespace VallelorMonitor.Tests
             }
             Assert.Equal(reports + 1, standIns.ReportCount());
             Assert.True(File.Exists(Path.Combine(folder, "Log", "Log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt")));
+            Directory.Delete(folder, true);
         }
 
         [Fact]
@@ -117,6 +118,7 @@ namespace VallelorMonitor.Tests
                 // The report thread sleeps SERVICE_INTERVAL minutes before it sees the stop.
                 if (File.Exists(lockFile))
                     StandIns.Start("kill", "-KILL " + File.ReadAllText(lockFile).Trim(), folder).WaitForExit();
+                Directory.Delete(folder, true);
             }
         }
     }

@@ -119,6 +119,8 @@ namespace VallelorMonitor.Tests
         {
             dw.Kill();
             monitor.Kill();
+            File.Delete(DWSiteFile);
+            File.Delete(ReportsFile);
         }
     }
 
