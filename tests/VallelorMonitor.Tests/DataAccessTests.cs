@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
@@ -41,6 +42,29 @@ namespace VallelorMonitor.Tests
         {
             Assert.Throws<KeyNotFoundException>(() => DataAccess.GetSettingVal("SYS", "NO_SUCH_CODE"));
             Assert.Equal("", DataAccess.GetSetting("SYS", "NO_SUCH_CODE", 0));
+        }
+
+        [Fact]
+        public void WithoutASettingsFileOrAnyStatementReadsGiveEmpty()
+        {
+            // A fresh domain holds DataAccess before any setting or statement, with no Setting.db.
+            AppDomain fresh = AppDomain.CreateDomain("without settings", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                fresh.DoCallBack(ReadWithoutASettingsFile);
+                Assert.Equal("", fresh.GetData("LastRunSQL"));
+                Assert.Equal("", fresh.GetData("Setting"));
+            }
+            finally
+            {
+                AppDomain.Unload(fresh);
+            }
+        }
+
+        private static void ReadWithoutASettingsFile()
+        {
+            AppDomain.CurrentDomain.SetData("LastRunSQL", DataAccess.LastRunSQL);
+            AppDomain.CurrentDomain.SetData("Setting", DataAccess.GetSetting("SYS", "LOG_LEVEL", 0));
         }
 
         [Fact]

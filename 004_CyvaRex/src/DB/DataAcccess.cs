@@ -830,6 +830,7 @@ namespace CyvaRex.DB
             // row and any error give "", so a missing settings file looks the same as a missing
             // row.
             if (string.IsNullOrEmpty(_setting_conn)) _setting_conn = GetSettingConn();
+            if (string.IsNullOrEmpty(_setting_conn)) return "";
             string sql = "select * from Setting where Key='" + FormatSQLKey(Key) +  "' and Code='" + FormatSQLKey(Code) + "'"
                 + (SeqNo!=0 ? " and Seqno=" + SeqNo.ToString()  :"");
             try
