@@ -79,8 +79,7 @@ namespace CyvaRex.Log
             }
         }
         /// <summary>
-        /// The background loop takes at most one entry per pass and then sleeps 500 ms, so it
-        /// writes about two entries per second at most.
+        /// The background loop writes every queued entry in each pass and then sleeps 500 ms.
         /// </summary>
         private static void WriteLogProc()
         {
@@ -89,7 +88,7 @@ namespace CyvaRex.Log
                 string logfilename = "";
             try
             {
-                if (logs.Count > 0)
+                while (logs.Count > 0)
                 {
                     Log log = new Log();
                     Monitor.Enter(logs);
