@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Net.Http;
+using System.Net.Security;
 using System.ServiceModel;
 using System.Threading;
 
@@ -15,7 +16,8 @@ namespace QuataNo
 
         Thread th_report, th_host;
         ServiceHost host;
-        bool StopApp = false;
+        volatile bool StopApp = false;
+        readonly ManualResetEvent StopEvent = new ManualResetEvent(false);
         public void Start() {
             th_report = new Thread(ProcReport);
             th_report.Start();
@@ -39,7 +41,7 @@ namespace QuataNo
                         handler.ServerCertificateCustomValidationCallback =
                             (httpRequestMessage, cert, cetChain, policyErrors) =>
                             {
-                                return true;
+                                return policyErrors == SslPolicyErrors.None;
                             };
 
                         using (var httpClient = new HttpClient(handler))
@@ -67,7 +69,7 @@ namespace QuataNo
                         CyvaRex.Log.LogSrv.WriteLog(ex.ToString());
                     }
 
-                    Thread.Sleep(60000 * SERVICE_INTERVAL);
+                    StopEvent.WaitOne(60000 * SERVICE_INTERVAL);
                 }
             }
             catch (Exception ex)
@@ -82,6 +84,7 @@ namespace QuataNo
 
         public void Stop() {
             StopApp = true;
+            StopEvent.Set();
         }
     }
 }
