@@ -115,7 +115,7 @@ namespace VallelorMonitor.Tests
             }
             finally
             {
-                // The report thread sleeps SERVICE_INTERVAL minutes before it sees the stop.
+                // Ends the service when a step above failed before it stopped.
                 if (File.Exists(lockFile))
                     StandIns.Start("kill", "-KILL " + File.ReadAllText(lockFile).Trim(), folder).WaitForExit();
                 Directory.Delete(folder, true);
