@@ -159,11 +159,11 @@ namespace QuataNo
                 var handler = new HttpClientHandler();
                 handler.ClientCertificateOptions = ClientCertificateOption.Manual;
                 handler.ServerCertificateCustomValidationCallback =
-                    (httpRequestMessage, cert, cetChain, policyErrors) =>
+                    (httpRequestMessage, cert, certChain, policyErrors) =>
                     {
                         return true;
                     };
-                string str_ret = "";
+                string str_url = "";
                 using (var httpClient = new HttpClient(handler))
                 {
                     try
@@ -179,11 +179,11 @@ namespace QuataNo
                         Dictionary<string, Dictionary<string, int>> devices_cnt_in_server = new Dictionary<string, Dictionary<string, int>>();
                         try {
                             //GET System Info
-                            str_ret = "https://" + dwlogin.ip + ":" + dwlogin.port + G_DWApiUrl.SystemInfo;
-                            var cookie_responseSysInfo = httpClient.GetAsync(str_ret).Result;
-                            if (cookie_responseSysInfo.IsSuccessStatusCode)
+                            str_url = "https://" + dwlogin.ip + ":" + dwlogin.port + G_DWApiUrl.SystemInfo;
+                            var responseSysInfo = httpClient.GetAsync(str_url).Result;
+                            if (responseSysInfo.IsSuccessStatusCode)
                             {
-                                str_response = cookie_responseSysInfo.Content.ReadAsStringAsync().Result;
+                                str_response = responseSysInfo.Content.ReadAsStringAsync().Result;
                                 if(SYS_LOG_LEVEL <3)
                                     CyvaRex.Log.LogSrv.WriteLog("System info result:" + str_response);
 
@@ -194,11 +194,11 @@ namespace QuataNo
                                 CyvaRex.DB.DataAccess.ExecSQL("update Setting set Val='"+ (myStatus.SiteName ?? "").Replace("'", "''") + "' where Key='DW' and code='SITE_NAME'");
                             }
                             // Get Servers
-                            str_ret = "https://" + dwlogin.ip + ":" + dwlogin.port + G_DWApiUrl.Servers;
-                            var cookie_responseServers = httpClient.GetAsync(str_ret).Result;
-                            if (cookie_responseServers.IsSuccessStatusCode)
+                            str_url = "https://" + dwlogin.ip + ":" + dwlogin.port + G_DWApiUrl.Servers;
+                            var responseServers = httpClient.GetAsync(str_url).Result;
+                            if (responseServers.IsSuccessStatusCode)
                             {
-                                str_response = cookie_responseServers.Content.ReadAsStringAsync().Result;
+                                str_response = responseServers.Content.ReadAsStringAsync().Result;
                                 if(SYS_LOG_LEVEL <3)
                                     CyvaRex.Log.LogSrv.WriteLog("Servers response:" + str_response);
 
@@ -217,11 +217,11 @@ namespace QuataNo
                             }
                             //Get Devices count
 
-                            str_ret = "https://" + dwlogin.ip + ":" + dwlogin.port + G_DWApiUrl.Devices;
-                            var cookie_responseDevices = httpClient.GetAsync(str_ret).Result;
-                            if (cookie_responseDevices.IsSuccessStatusCode)
+                            str_url = "https://" + dwlogin.ip + ":" + dwlogin.port + G_DWApiUrl.Devices;
+                            var responseDevices = httpClient.GetAsync(str_url).Result;
+                            if (responseDevices.IsSuccessStatusCode)
                             {
-                                str_response = cookie_responseDevices.Content.ReadAsStringAsync().Result;
+                                str_response = responseDevices.Content.ReadAsStringAsync().Result;
                                 if(SYS_LOG_LEVEL <3)
                                     CyvaRex.Log.LogSrv.WriteLog("Devices response:" + str_response);
                                 
@@ -254,9 +254,9 @@ namespace QuataNo
                                     }
                                     else
                                     {
-                                        Dictionary<string, int> dx = new Dictionary<string, int>();
-                                        dx.Add(d_status, 1);
-                                        devices_cnt_in_server.Add(device.serverId, dx);
+                                        Dictionary<string, int> cnt_by_status = new Dictionary<string, int>();
+                                        cnt_by_status.Add(d_status, 1);
+                                        devices_cnt_in_server.Add(device.serverId, cnt_by_status);
                                     }
                             } catch (Exception ex) {
                                     CyvaRex.Log.LogSrv.WriteLog("Devices count:" + devices.Count.ToString());
@@ -265,17 +265,17 @@ namespace QuataNo
                                 }
                             }
                             myStatus.DWServerStatus = new List<ServerStatus>();
-                            foreach (DWServerStru g_server_tmp in servers)
+                            foreach (DWServerStru server in servers)
                             {
                                 ServerStatus serverStatus = new ServerStatus();
-                                serverStatus.ServerName = g_server_tmp.name;
-                                serverStatus.Status = g_server_tmp.Status;
-                                serverStatus.Version = g_server_tmp.version;
-                                if (devices_cnt_in_server.ContainsKey(g_server_tmp.id))
+                                serverStatus.ServerName = server.name;
+                                serverStatus.Status = server.Status;
+                                serverStatus.Version = server.version;
+                                if (devices_cnt_in_server.ContainsKey(server.id))
                                 {
-                                    foreach (KeyValuePair<string, int> aa in devices_cnt_in_server[g_server_tmp.id])
+                                    foreach (KeyValuePair<string, int> status_cnt in devices_cnt_in_server[server.id])
                                     {
-                                        serverStatus.DeviceStatus += "," + aa.Key + ":" + aa.Value.ToString();
+                                        serverStatus.DeviceStatus += "," + status_cnt.Key + ":" + status_cnt.Value.ToString();
                                     }
                                     serverStatus.DeviceStatus = serverStatus.DeviceStatus.Substring(1);
                                 }
@@ -301,14 +301,11 @@ namespace QuataNo
         }
 
         public string GetDWStatusJson(MyStatusCls myStatus) {
-            MyStatusCls myStatusCls = GetDWStatus(myStatus);
-            string strJson = JsonConvert.SerializeObject(myStatusCls);
-            return strJson;
+            return JsonConvert.SerializeObject(GetDWStatus(myStatus));
         } 
 
         private string GetDWServerApiToken(DWLoginInfo p_dwlogin) {
-            string strStatusUrl =  G_DWApiUrl.CreateSession;
-            return GetDWServerApiToken(p_dwlogin, strStatusUrl);
+            return GetDWServerApiToken(p_dwlogin, G_DWApiUrl.CreateSession);
         }
         private string GetDWServerApiToken(DWLoginInfo p_dwlogin, string p_token_url)
         {
@@ -316,8 +313,7 @@ namespace QuataNo
             try
             {
 
-                string strStatusUrl =  p_token_url;
-                string str_ret = "https://" + p_dwlogin.ip + ":" + p_dwlogin.port + strStatusUrl;
+                string str_url = "https://" + p_dwlogin.ip + ":" + p_dwlogin.port + p_token_url;
 
                 //Enter User name and password in JSON format in Content.
                 var data = new {
@@ -330,7 +326,7 @@ namespace QuataNo
                 HttpClientHandler handler = new HttpClientHandler();
                 handler.ClientCertificateOptions = ClientCertificateOption.Manual;
                 handler.ServerCertificateCustomValidationCallback =
-                    (httpRequestMessage, cert, cetChain, policyErrors) =>
+                    (httpRequestMessage, cert, certChain, policyErrors) =>
                     {
                         return true;
                     };
@@ -339,11 +335,11 @@ namespace QuataNo
                 {
                     try
                     {
-                        StringContent QueryString = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
-                        QueryString.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+                        StringContent content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+                        content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
                         //Post call to get the token value
-                        var httpResponseMsg = httpClient.PostAsync(str_ret, QueryString).Result;
+                        var httpResponseMsg = httpClient.PostAsync(str_url, content).Result;
                         if (httpResponseMsg.IsSuccessStatusCode)
                         {
                             responseToken = httpResponseMsg.Content.ReadAsStringAsync().Result;

@@ -27,7 +27,7 @@ namespace QuataNo
         {
             try {
                 CyvaRex.Log.LogSrv.WriteLog("ProcReport thread started!");
-                string serverIP = CyvaRex.DB.DataAccess.GetSettingVal("VALLELOR", "MONITOR_SERVER_URL");
+                string serverUrl = CyvaRex.DB.DataAccess.GetSettingVal("VALLELOR", "MONITOR_SERVER_URL");
                 int SERVICE_INTERVAL = int.Parse(CyvaRex.DB.DataAccess.GetSettingVal("SYS", "SERVICE_INTERVAL"));
                 while (!StopApp)
                 {
@@ -39,7 +39,7 @@ namespace QuataNo
                         var handler = new HttpClientHandler();
                         handler.ClientCertificateOptions = ClientCertificateOption.Manual;
                         handler.ServerCertificateCustomValidationCallback =
-                            (httpRequestMessage, cert, cetChain, policyErrors) =>
+                            (httpRequestMessage, cert, certChain, policyErrors) =>
                             {
                                 return policyErrors == SslPolicyErrors.None;
                             };
@@ -48,8 +48,8 @@ namespace QuataNo
                         {
                             try
                             {
-                                StringContent QueryString = new StringContent(strJson, System.Text.Encoding.UTF8, "application/json");
-                                var httpResponseMsg = httpClient.PostAsync(serverIP, QueryString).Result;
+                                StringContent content = new StringContent(strJson, System.Text.Encoding.UTF8, "application/json");
+                                var httpResponseMsg = httpClient.PostAsync(serverUrl, content).Result;
                                 if (httpResponseMsg.IsSuccessStatusCode)
                                 {
                                     var responseJsonBody = httpResponseMsg.Content.ReadAsStringAsync().Result;

@@ -51,7 +51,7 @@ namespace TestConsoleApp
                     var handler = new HttpClientHandler();
                     handler.ClientCertificateOptions = ClientCertificateOption.Manual;
                     handler.ServerCertificateCustomValidationCallback =
-                        (httpRequestMessage, cert, cetChain, policyErrors) =>
+                        (httpRequestMessage, cert, certChain, policyErrors) =>
                         {
                             // Any chain, name-mismatch or untrusted-root error rejects the server
                             // certificate, so the handshake fails and PostAsync throws into the
