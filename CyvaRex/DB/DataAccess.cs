@@ -70,7 +70,7 @@ namespace CyvaRex.DB
         /// </summary>
         public static Dictionary<string,Setting> GetSetting()
         {
-            Dictionary<string,Setting> l_comb = new Dictionary<string,Setting>();
+            Dictionary<string,Setting> l_settings = new Dictionary<string,Setting>();
             try
             {
                 if (string.IsNullOrEmpty(_setting_conn)) _setting_conn = GetSettingConn();
@@ -83,7 +83,7 @@ namespace CyvaRex.DB
                     // A null SeqNo gives a key with no suffix and SeqNo 0 in the struct. A SeqNo
                     // stored as the value 0 gets the suffix "_0", so GetSettingVal with SeqNo 0
                     // will not find it.
-                    l_comb.Add(dr["SeqNo"] == DBNull.Value ?
+                    l_settings.Add(dr["SeqNo"] == DBNull.Value ?
                         string.Format("{0}_{1}", dr["Key"].ToString(), dr["Code"].ToString())
                         : string.Format("{0}_{1}_{2}", dr["Key"].ToString(), dr["Code"].ToString(),dr["SeqNo"].ToString()), 
                         new Setting()
@@ -100,7 +100,7 @@ namespace CyvaRex.DB
                 CyvaRex.Log.LogSrv.WriteLog(ex.ToString());
                 throw ex;
             }
-            return l_comb;
+            return l_settings;
         }
         #endregion subroutines
         
@@ -271,12 +271,12 @@ namespace CyvaRex.DB
                         }
                 }
             }
-            catch (Exception o)
+            catch (Exception ex)
             {
                 // Every failure in this method is logged before it is rethrown; GetDataBySQL2 and
                 // ExecSQL do not log.
-                CyvaRex.Log.LogSrv.WriteLog(o.ToString());
-                throw o;
+                CyvaRex.Log.LogSrv.WriteLog(ex.ToString());
+                throw ex;
             }
             return dt;
         }
@@ -719,10 +719,10 @@ namespace CyvaRex.DB
                 _dbstring = dbString;
             else if (_dbtype == DBType.SQLLite)
             {
-                string LogPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string AppPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 // Setting.db in the folder C:\App gives "Data
                 // Source=C:\App\Setting.db;Version=3;".
-                _dbstring = "Data Source=" + LogPath + "\\" + _setting_file + ";Version=3;";
+                _dbstring = "Data Source=" + AppPath + "\\" + _setting_file + ";Version=3;";
             }
         }
         /// <summary>
@@ -745,12 +745,12 @@ namespace CyvaRex.DB
             // Looks in the assembly folder first, then in its System subfolder, and returns ""
             // when neither file exists.
             string Settingfile = "";
-            string LogPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            Settingfile = LogPath + "\\" + _setting_file;
+            string AppPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            Settingfile = AppPath + "\\" + _setting_file;
             FileInfo file = new FileInfo(Settingfile);
             if (!file.Exists)
             {
-                Settingfile = LogPath + "\\System\\" + _setting_file;
+                Settingfile = AppPath + "\\System\\" + _setting_file;
                 file = new FileInfo(Settingfile);
                 if (!file.Exists) return "";
             }
@@ -864,8 +864,7 @@ namespace CyvaRex.DB
             string sql = "select * from Setting where Key='" + FormatSQLKey(Key) + "' and Code='" + FormatSQLKey(Code) + "'";
             try
             {
-                DataTable p = GetDataBySQL(sql, _setting_conn, DBType.SQLLite);
-                return p;
+                return GetDataBySQL(sql, _setting_conn, DBType.SQLLite);
             }
             catch
             {

@@ -16,7 +16,7 @@ namespace CyvaRex.Log
             public int ThreadID;
             public string From;
             public string Message;
-            public DateTime LogDataTime;
+            public DateTime LogDateTime;
             public int FileID;
         
         }
@@ -64,7 +64,7 @@ namespace CyvaRex.Log
                 // later on the writer thread.
                 log.ThreadID = Thread.CurrentThread.ManagedThreadId;
                 log.Message = LogText;
-                log.LogDataTime = DateTime.Now;
+                log.LogDateTime = DateTime.Now;
                 log.FileID = FileID;
                 // The lock is held only around the queue call, so callers are blocked as briefly
                 // as possible.
@@ -90,11 +90,11 @@ namespace CyvaRex.Log
             {
                 while (logs.Count > 0)
                 {
-                    Log log = new Log();
+                    Log log;
                     Monitor.Enter(logs);
                     log = logs.Dequeue();
                     Monitor.Exit(logs);
-                    // The date in the name comes from the write time, not from LogDataTime. FileID
+                    // The date in the name comes from the write time, not from LogDateTime. FileID
                     // 3 gives Log_3_yyyy-MM-dd.txt and FileID 0 gives Log_yyyy-MM-dd.txt, so an
                     // entry queued before midnight but written after it lands in the next day's
                     // file.
@@ -112,7 +112,7 @@ namespace CyvaRex.Log
                             sw.WriteLine("{0} {1}", "Created date:" + DateTime.Now.ToLongTimeString(), DateTime.Now.ToLongDateString());
                             sw.WriteLine("Thread ID:" + log.ThreadID.ToString());
                             sw.WriteLine("-------------------------------------------------------------------");
-                            sw.WriteLine("{0}", log.LogDataTime.ToString("yyyy/MM/dd HH:mm:ss.ffff"));
+                            sw.WriteLine("{0}", log.LogDateTime.ToString("yyyy/MM/dd HH:mm:ss.ffff"));
                             sw.WriteLine(log.Message);
                             sw.WriteLine("-------------------------------------------------------------------");
                         }
@@ -125,7 +125,7 @@ namespace CyvaRex.Log
                             sw.WriteLine("");
                             sw.WriteLine("Thread ID:" + log.ThreadID.ToString());
                             sw.WriteLine("-------------------------------------------------------------------");
-                            sw.WriteLine("{0}", log.LogDataTime.ToString("yyyy/MM/dd HH:mm:ss.ffff"));
+                            sw.WriteLine("{0}", log.LogDateTime.ToString("yyyy/MM/dd HH:mm:ss.ffff"));
                             sw.WriteLine(log.Message);
                             sw.WriteLine("-------------------------------------------------------------------");
                         }
